@@ -1,0 +1,31 @@
+/*
+ * Each frame compares time since startup, which ignores time scale, with a deadline set from
+ * inside the assembly.
+ */
+using System.Runtime.CompilerServices;
+using BepInEx;
+using BepInEx.Logging;
+using GameNetcodeStuff;
+using HarmonyLib;
+using LethalLib.Modules;
+using UnityEngine;
+using UnityEngine.AI;
+using UnityEngine.InputSystem;
+
+namespace SlenderCompany
+{
+    public sealed class ProxyTintDeadline : MonoBehaviour
+    {
+        /// <summary>
+        /// Left at zero, the object deactivates on its first Update.
+        /// </summary>
+        internal float Deadline;
+
+        private void Update()
+        {
+            if (Time.realtimeSinceStartup >= this.Deadline)
+                base.gameObject.SetActive(false);
+        }
+    }
+
+}
