@@ -31,6 +31,7 @@ namespace UnityEngine
         public static Vector3 forward => new Vector3(0, 0, 1);
         public static Vector3 right => new Vector3(1, 0, 0);
         public static Vector3 left => new Vector3(-1, 0, 0);
+        public static Vector3 back => new Vector3(0, 0, -1);
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => MathF.Sqrt(sqrMagnitude);
         public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
@@ -187,6 +188,11 @@ namespace UnityEngine
         public Vector3 extents => size * 0.5f;
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
+        public void Encapsulate(Vector3 p)
+        {
+            Vector3 lo = new Vector3(MathF.Min(min.x, p.x), MathF.Min(min.y, p.y), MathF.Min(min.z, p.z)), hi = new Vector3(MathF.Max(max.x, p.x), MathF.Max(max.y, p.y), MathF.Max(max.z, p.z));
+            center = (lo + hi) * 0.5f; size = hi - lo;
+        }
         public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
         public float SqrDistance(Vector3 p)
         {
