@@ -386,7 +386,7 @@ namespace SlenderCompany
                     if (toTarget.magnitude < (forced ? 2f : PageLedger.SearchDistance(preferred, target, i) * 0.62f)) continue;
                     // The capsule spans the figure's full height and radius, so the figure never
                     // spawns inside geometry.
-                    if (Physics.CheckCapsule(spot.position + Vector3.up * (Radius + 0.04f), spot.position + Vector3.up * (Height - Radius), Radius, layers, QueryTriggerInteraction.Ignore)) continue;
+                    if (Physics.CheckCapsule(spot.position + Vector3.up * (WatcherBody.Radius + 0.04f), spot.position + Vector3.up * (WatcherBody.Height - WatcherBody.Radius), WatcherBody.Radius, layers, QueryTriggerInteraction.Ignore)) continue;
                     bool lateral = false;
                     foreach (var member in StartOfRound.Instance.allPlayerScripts)
                         if (member != target && member != null && member.isPlayerControlled && !member.isPlayerDead && (member.transform.position - spot.position).sqrMagnitude < 2.5f * 2.5f) lateral = true;
@@ -397,7 +397,7 @@ namespace SlenderCompany
                     float routeDistance = 0f;
                     for (int c = 1; c < corners.Length; c++) routeDistance += Vector3.Distance(corners[c - 1], corners[c]);
                     if (routeDistance > (forced ? 7f : PageLedger.SearchDistance(preferred, target, i) * 2.3f)) continue;
-                    var eye = spot.position + Vector3.up * (Height * 0.68f);
+                    var eye = spot.position + Vector3.up * (WatcherBody.Height * 0.68f);
                     bool blocked = Physics.Linecast(watcherCamera.position, eye, layers, QueryTriggerInteraction.Ignore);
                     float angle = Vector3.Angle(watcherCamera.forward, eye - watcherCamera.position);
                     if (forced && (blocked || angle > 28f)) continue;

@@ -17,6 +17,8 @@ using UnityEngine.UI;
 
 namespace SlenderCompany;
 
+// An older repeat of the Pages plugin in Pages.cs, which holds everything it adds; kept out of the build (see README).
+#if LEGACY_PAGES
 [BepInPlugin("slendercompany.pages", "Slender Company Pages", "0.1.38")]
 [BepInDependency(LethalLib.Plugin.ModGUID)]
 public sealed class Pages : BaseUnityPlugin
@@ -368,6 +370,7 @@ public sealed class Pages : BaseUnityPlugin
     static readonly Item[] designs = new Item[Artwork.Length];
     static readonly List<GrabbableObject> fresh = new List<GrabbableObject>();
 }
+#endif
 public sealed class PagePickupCounter : MonoBehaviour
 {
     TextMeshProUGUI label;
