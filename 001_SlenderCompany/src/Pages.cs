@@ -76,6 +76,7 @@ namespace SlenderCompany
             harmony.Patch(AccessTools.Method(typeof(RoundManager),nameof(RoundManager.SpawnScrapInLevel)),postfix:new HarmonyMethod(typeof(Pages),nameof(Spawn)));
             harmony.Patch(AccessTools.Method(typeof(GameNetcodeStuff.PlayerControllerB),"GrabObjectClientRpc"),prefix:new HarmonyMethod(typeof(Pages),nameof(OnConfirmedGrab)));
             harmony.Patch(AccessTools.Method(typeof(GameNetcodeStuff.PlayerControllerB),"InspectItem_performed"),prefix:new HarmonyMethod(typeof(Pages),nameof(CaptureInspectAction)));
+            ScrapCleanup.Install();
             Logger.LogInfo("Page prototype loaded.");
         }
 
@@ -192,7 +193,7 @@ namespace SlenderCompany
         /// Runs before a level loads and clears per-round page state; StalkingDirector.Land runs
         /// only on the server.
         /// </summary>
-        private static void BeginRound() { StalkingDirector.ResetRound(); if (NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer) StalkingDirector.Land(); instance.testMode=false; instance.generated=false; instance.count=0; instance.waitingHud=0; fresh.Clear(); instance.pending.Clear(); }
+        private static void BeginRound() { StalkingDirector.ResetRound(); if (NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer) StalkingDirector.Land(); instance.testMode=false; instance.generated=false; instance.count=0; instance.waitingHud=0; fresh.Clear(); instance.pending.Clear(); PageEvents.Begin(); }
         private static void Spawn(RoundManager __instance) {
             if (!Settings.Active) return;
             // Runs only on the server, once per round, and only after the designs exist; spawn
@@ -223,6 +224,7 @@ namespace SlenderCompany
             if (instance==null||!PickupRecovery.Tick())return; instance.UpdatePageNetwork();
             PageLedger.Network(designs);
             GrabbableObject held=PickupRecovery.Held(fresh); if(held!=null)OnConfirmedGrab(null,true,PickupRecovery.Reference(held));
+            PageEvents.Tick(instance);
         }
         /// <summary>
         /// Handlers are registered again whenever the messaging manager instance changes, and a
@@ -241,7 +243,7 @@ namespace SlenderCompany
             // Iterates over a copy because entries are removed inside the loop. Ids that are not
             // spawned yet stay for a later tick, and a found id is dropped even if it is not a
             // page.
-            foreach(KeyValuePair<ulong,int>entry in pending.ToArray())if(n.SpawnManager.SpawnedObjects.TryGetValue(entry.Key,out NetworkObject network)){GrabbableObject grab=network.GetComponent<GrabbableObject>();if(grab!=null&&network.GetComponent<PageValueLabel>()!=null)grab.SetScrapValue(entry.Value);pending.Remove(entry.Key);}
+            foreach(KeyValuePair<ulong,int>entry in pending.ToArray())if(n.SpawnManager.SpawnedObjects.TryGetValue(entry.Key,out NetworkObject network)){GrabbableObject grab=network.GetComponent<GrabbableObject>();if(grab!=null&&network.GetComponent<PageValueLabel>()!=null){grab.SetScrapValue(entry.Value);PageLedger.Label(grab,Rewards);}pending.Remove(entry.Key);}
         }
         /// <summary>
         /// Replies with the settings first, then a message whose zero id and reward of -1 mark it
@@ -260,7 +262,7 @@ namespace SlenderCompany
             NetworkManager n=NetworkManager.Singleton; if(!__0||n==null||!n.IsServer)return;
             // A page pays only if it is still unclaimed and fewer than eight have paid; a repeat
             // grab pays nothing and sends nothing.
-            if(!__1.TryGet(out NetworkObject g)||g.GetComponent<PageValueLabel>()==null)return; GrabbableObject page=g.GetComponent<GrabbableObject>(); bool valid=fresh.Remove(page)&&instance.count<Rewards.Length;
+            if(!__1.TryGet(out NetworkObject g)||g.GetComponent<PageValueLabel>()==null)return; GrabbableObject page=g.GetComponent<GrabbableObject>(); bool valid=PickupRecovery.Claim(fresh,page)&&instance.count<Rewards.Length; PageEvents.Grab(page,valid);
             // The reward is read before the count rises, so the first pickup pays Rewards[0], 40,
             // and leaves the count at 1. The eighth pickup calls StalkingDirector.Banish. The
             // host's own client is skipped because this code already counted there.

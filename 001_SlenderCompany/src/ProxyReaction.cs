@@ -150,8 +150,8 @@ public sealed class ProxyReaction : MonoBehaviour {
         // strong is full by 0.32 s and late starts at 0.065 s; from 0.6 s both equal w.
         float strong = t < .6f ? Mathf.SmoothStep(0, 1, t / .32f) : w;
         float late = t < .6f ? Mathf.SmoothStep(0, 1, (t - .065f) / .535f) : w;
-        // Styles 1 and 2 each have a pose; any other value uses the third set.
-        bool porcelain = style == 1, fracture = style == 2;
+        // Porcelain 0 and Fracture 2 each have a pose; any other value, Grimace 1, uses the third set.
+        bool porcelain = style == 0, fracture = style == 2;
         // Local rotation is saved before the world-space tilt about the body's right and up axes,
         // so Restore can undo it.
         if (spine != null) { savedSpine = spine.localRotation; spine.rotation = Quaternion.AngleAxis((porcelain ? 17 : fracture ? 5 : -8) * strong, transform.right) * Quaternion.AngleAxis((porcelain ? 11 : fracture ? -13 : 6) * strong, transform.up) * spine.rotation; }
