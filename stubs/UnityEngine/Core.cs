@@ -75,7 +75,7 @@ namespace UnityEngine
             for (Type t = from.GetType(); t != null && t != typeof(Object); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsInitOnly || f.IsNotSerialized || !(f.IsPublic || f.IsDefined(typeof(SerializeField)))) continue;
+                    if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute)) || !(f.IsPublic || f.IsDefined(typeof(SerializeField)))) continue;
                     object value = f.GetValue(from);
                     if (value is Array array && value.GetType().GetElementType() is Type e && typeof(Object).IsAssignableFrom(e))
                     { var copy = Array.CreateInstance(e, array.Length); for (int i = 0; i < array.Length; i++) copy.SetValue(Remap(array.GetValue(i), map), i); value = copy; }
@@ -159,6 +159,7 @@ namespace UnityEngine
         }
         public T GetComponent<T>() => components.Where(c => !c.destroyed).OfType<T>().FirstOrDefault();
         public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
+        public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
         public Component GetComponent(string type) => components.FirstOrDefault(c => !c.destroyed && c.GetType().Name == type);
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
@@ -195,6 +196,7 @@ namespace UnityEngine
         public override string name { get => gameObject.name; set => gameObject.name = value; }
         public string tag => gameObject.tag;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
+        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public Component GetComponent(string type) => gameObject.GetComponent(type);
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
@@ -226,7 +228,11 @@ namespace UnityEngine
             for (Type t = GetType(); t != null && t != typeof(Behaviour); t = t.BaseType)
             {
                 MethodInfo m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-                if (m != null) { m.Invoke(this, null); return; }
+                if (m == null) continue;
+                // As in the engine, an exception in a message is logged and the frame goes on.
+                try { m.Invoke(this, null); }
+                catch (TargetInvocationException e) { FrameLoop.Errors.Add(e.InnerException); Debug.LogError(GetType().Name + "." + message + ": " + e.InnerException); }
+                return;
             }
         }
         internal override void Teardown() { Sleep(); if (awoken) Send("OnDestroy"); base.Teardown(); }
@@ -242,6 +248,7 @@ namespace UnityEngine
     {
         static readonly List<Behaviour> behaviours = new List<Behaviour>();
         public static event Action BeforeUpdate;
+        public static readonly List<Exception> Errors = new List<Exception>();
         internal static void Join(Behaviour b) { if (!behaviours.Contains(b)) behaviours.Add(b); }
         public static void Tick(float deltaTime = 1 / 60f)
         {
@@ -278,6 +285,7 @@ namespace UnityEngine
     {
         public static void Log(object message) => Console.WriteLine("[Info   : Unity Log] " + message);
         public static void LogWarning(object message) => Console.WriteLine("[Warning: Unity Log] " + message);
+        public static void LogError(object message) => Console.WriteLine("[Error  : Unity Log] " + message);
     }
 
     public static class Application { public static bool isFocused = true; }
