@@ -112,7 +112,14 @@ public static class Host
     /// The game's landing: a new level with its scrap points, then the scrap spawn.
     public static void Land(int seed, int points)
     {
-        foreach (var old in Object.FindObjectsOfType<RandomScrapSpawn>()) Object.Destroy(old.gameObject);
+        foreach (var old in Object.FindObjectsOfType<RandomScrapSpawn>()) Object.DestroyImmediate(old.gameObject);
+        foreach (var old in Manager.spawnedScrapContainer.GetComponentsInChildren<NetworkObject>(true)) old.Despawn();
+        for (int i = 0; i < Players.Length; i++)
+        {
+            var p = Players[i];
+            p.isPlayerDead = false; p.isPlayerControlled = true; p.health = 100; p.ItemSlots = new GrabbableObject[4]; p.currentlyHeldObjectServer = null;
+            p.transform.position = new Vector3(40, 0, 6 * i);
+        }
         Manager.LoadNewLevel(seed);
         for (int i = 0; i < points; i++)
             new GameObject("Scrap point " + i).AddComponent<RandomScrapSpawn>().transform.position = new Vector3(30 + 4 * i, 0, -20 + 3 * (i % 5));
@@ -143,12 +150,5 @@ public static class Host
         foreach (var p in Players) p.KillPlayer(Vector3.zero);
         Manager.DespawnPropsAtEndOfRound(false);
         FrameLoop.Tick();
-    }
-
-    /// A new round with everyone alive again.
-    public static void Revive()
-    {
-        foreach (var p in Players) { p.isPlayerDead = false; p.isPlayerControlled = true; p.health = 100; p.ItemSlots = new GrabbableObject[4]; p.currentlyHeldObjectServer = null; }
-        Round.allPlayersDead = false;
     }
 }
