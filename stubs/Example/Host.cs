@@ -112,13 +112,16 @@ public static class Host
     /// The game's landing: a new level with its scrap points, then the scrap spawn.
     public static void Land(int seed, int points)
     {
+        // A round still running ends first, and the ship phase passes for one frame.
+        if (!Round.inShipPhase) { Manager.DespawnPropsAtEndOfRound(false); FrameLoop.Tick(); }
         foreach (var old in Object.FindObjectsOfType<RandomScrapSpawn>()) Object.DestroyImmediate(old.gameObject);
         foreach (var old in Manager.spawnedScrapContainer.GetComponentsInChildren<NetworkObject>(true)) old.Despawn();
         for (int i = 0; i < Players.Length; i++)
         {
             var p = Players[i];
             p.isPlayerDead = false; p.isPlayerControlled = true; p.health = 100; p.ItemSlots = new GrabbableObject[4]; p.currentlyHeldObjectServer = null;
-            p.transform.position = new Vector3(40, 0, 6 * i);
+            p.transform.SetPositionAndRotation(new Vector3(40, 0, 6 * i), Quaternion.identity);
+            p.gameplayCamera.transform.localRotation = Quaternion.identity;
         }
         Manager.LoadNewLevel(seed);
         for (int i = 0; i < points; i++)
