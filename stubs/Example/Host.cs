@@ -114,6 +114,7 @@ public static class Host
     {
         // A round still running ends first, and the ship phase passes for one frame.
         if (!Round.inShipPhase) { Manager.DespawnPropsAtEndOfRound(false); FrameLoop.Tick(); }
+        NetworkManager.Deliver();
         foreach (var old in Object.FindObjectsOfType<RandomScrapSpawn>()) Object.DestroyImmediate(old.gameObject);
         foreach (var old in Manager.spawnedScrapContainer.GetComponentsInChildren<NetworkObject>(true)) old.Despawn();
         for (int i = 0; i < Players.Length; i++)

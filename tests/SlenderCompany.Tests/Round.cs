@@ -94,6 +94,23 @@ namespace SlenderCompany.Tests
         }
 
         [Fact]
+        public void EachLandingStartsAHuntAndARepeatGrabSoundsTheCue()
+        {
+            var log = new System.IO.StringWriter();
+            var console = System.Console.Out;
+            System.Console.SetOut(log);
+            try
+            {
+                Host.Land(4, 10);
+                var page = Host.Pages()[0];
+                Host.Grab(Host.Players[0], page);
+                Host.Grab(Host.Players[0], page);
+            }
+            finally { System.Console.SetOut(console); }
+            Assert.Matches(@"Starting hunt (\d+)[\s\S]*Hunt \1 pickup 1 audio=True[\s\S]*Hunt \1 pickup 0 audio=True", log.ToString());
+        }
+
+        [Fact]
         public void GrabOfAnythingButAPageCountsNothing()
         {
             Host.Land(6, 10);
