@@ -107,7 +107,11 @@ namespace SlenderCompany.Tests
             int looks = player.looks;
             player.PlayerLookInput();
             Assert.Equal(looks, player.looks);
-            FrameLoop.Run(26);
+            FrameLoop.Run(1);
+            Assert.Contains(player.GetComponents<AudioSource>(), a => a.clip != null && a.clip.name.StartsWith("FractureVoice"));
+            FrameLoop.Run(25);
+            // The proxy hunted down the other player and punched them.
+            Assert.True(Host.Players[1].health < 100);
             Assert.False(ProxySession.Transforming);
             Assert.False(voice.IsMuted);
             FrameLoop.Run(1);
