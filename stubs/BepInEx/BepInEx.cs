@@ -15,16 +15,15 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute
     {
-        public string GUID { get; } public string Name { get; } public string Version { get; }
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
+        public string Name { get; }
+        public BepInPlugin(string GUID, string Name, string Version) { this.Name = Name; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public string DependencyGUID { get; } public DependencyFlags Flags { get; }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -43,13 +42,11 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public string SourceName { get; }
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
-        void Write(string level, object data) => Console.WriteLine("[" + level.PadRight(7) + ":" + SourceName + "] " + data);
+        readonly string source;
+        public ManualLogSource(string sourceName) { source = sourceName; }
+        void Write(string level, object data) => Console.WriteLine("[" + level.PadRight(7) + ":" + source + "] " + data);
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
-        public void LogError(object data) => Write("Error", data);
-        public void LogDebug(object data) => Write("Debug", data);
     }
 }
 
@@ -62,37 +59,30 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
             if (entries.TryGetValue((section, key), out var existing)) return (ConfigEntry<T>)existing;
-            var entry = new ConfigEntry<T>(section, key, defaultValue, configDescription);
+            var entry = new ConfigEntry<T>(defaultValue, configDescription);
             entries[(section, key)] = entry;
             return entry;
         }
     }
 
-    public abstract class ConfigEntryBase
-    {
-        public string Section { get; protected set; }
-        public string Key { get; protected set; }
-        public ConfigDescription Description { get; protected set; }
-    }
+    public abstract class ConfigEntryBase { }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
+        readonly AcceptableValueBase range;
         T value;
-        public T DefaultValue { get; }
-        internal ConfigEntry(string section, string key, T defaultValue, ConfigDescription description)
-        { Section = section; Key = key; Description = description; DefaultValue = defaultValue; Value = defaultValue; }
+        internal ConfigEntry(T defaultValue, ConfigDescription description) { range = description?.AcceptableValues; Value = defaultValue; }
         public T Value
         {
             get => value;
-            set => this.value = Description?.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
+            set => this.value = range != null ? (T)range.Clamp(value) : value;
         }
     }
 
     public class ConfigDescription
     {
-        public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags) { Description = description; AcceptableValues = acceptableValues; }
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags) { AcceptableValues = acceptableValues; }
     }
 
     public abstract class AcceptableValueBase { public abstract object Clamp(object value); }

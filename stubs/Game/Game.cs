@@ -16,7 +16,7 @@ public enum CauseOfDeath { Unknown, Bludgeoning, Gravity, Blast, Strangulation, 
 public enum DayMode { Dawn, Noon, Sundown, Midnight }
 
 public class AllItemsList : ScriptableObject { public List<Item> itemsList = new List<Item>(); }
-public class ItemGroup : ScriptableObject { public string itemSpawnTypeName; }
+public class ItemGroup : ScriptableObject { }
 
 public class Item : ScriptableObject
 {
@@ -40,7 +40,7 @@ public class ScanNodeProperties : MonoBehaviour
     public int nodeType, minRange, maxRange, scrapValue;
 }
 
-public class RandomScrapSpawn : MonoBehaviour { public bool spawnUsed; }
+public class RandomScrapSpawn : MonoBehaviour { }
 public class QuickMenuManager : MonoBehaviour { public bool isMenuOpen; }
 public class EnemyAI : NetworkBehaviour { public bool isEnemyDead, isOutside; }
 public class InteractTrigger : MonoBehaviour
@@ -116,12 +116,10 @@ public class HUDManager : NetworkBehaviour
     public static HUDManager Instance { get; private set; }
     public GameObject HUDContainer;
     public TextMeshProUGUI weightCounter;
-    public readonly List<string> tips = new List<string>();
-    public int shownHealth = 100;
     void Awake() => Instance = this;
     public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "LC_Tip1")
-    { tips.Add(headerText + ": " + bodyText); Debug.Log("Tip: " + headerText + " - " + bodyText); }
-    public void UpdateHealthUI(int health, bool hurtPlayer = true) => shownHealth = health;
+        => Debug.Log("Tip: " + headerText + " - " + bodyText);
+    public void UpdateHealthUI(int health, bool hurtPlayer = true) { }
 }
 
 public class GameNetworkManager : MonoBehaviour
@@ -174,7 +172,6 @@ namespace GameNetcodeStuff
     {
         public GrabbableObject currentlyHeldObjectServer, pocketedFlashlight;
         public GrabbableObject[] ItemSlots = new GrabbableObject[4];
-        public int currentItemSlot;
         public bool isPlayerControlled = true, isPlayerDead, isInsideFactory, isInHangarShipRoom, disableMoveInput, disableLookInput, activatingItem;
         public bool isTypingChat, inTerminalMenu, inSpecialMenu, inSpecialInteractAnimation, IsInspectingItem;
         public ulong actualClientId, playerClientId;
@@ -187,7 +184,6 @@ namespace GameNetcodeStuff
         public float sprintMeter = 1, movementSpeed = 4.6f, fallValue, fallValueUncapped;
         public Animator playerBodyAnimator;
         public QuickMenuManager quickMenuManager;
-        public CauseOfDeath causeOfDeath;
         public int moves, looks;
 
         /// The server confirmed this player's grab: the item goes to the first free slot and is held.
@@ -200,7 +196,7 @@ namespace GameNetcodeStuff
             int slot = Array.FindIndex(ItemSlots, s => s == null || s == item);
             if (slot < 0) return;
             if (currentlyHeldObjectServer != null && currentlyHeldObjectServer != item) currentlyHeldObjectServer.PocketItem();
-            ItemSlots[slot] = item; currentItemSlot = slot;
+            ItemSlots[slot] = item;
             currentlyHeldObjectServer = item;
             item.playerHeldBy = this; item.isHeld = true;
             item.EquipItem();
@@ -252,7 +248,7 @@ namespace GameNetcodeStuff
         public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, Vector3 positionOffset = default, bool setOverrideDropItem = false)
         {
             if (isPlayerDead) return;
-            isPlayerDead = true; isPlayerControlled = false; health = 0; this.causeOfDeath = causeOfDeath;
+            isPlayerDead = true; isPlayerControlled = false; health = 0;
             var round = StartOfRound.Instance;
             if (round != null && round.allPlayerScripts.All(p => p == null || p.isPlayerDead)) round.allPlayersDead = true;
         }

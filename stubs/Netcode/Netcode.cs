@@ -26,7 +26,6 @@ namespace Unity.Netcode
         static NetworkManager() { FrameLoop.BeforeUpdate += Deliver; }
 
         public bool IsServer { get; private set; }
-        public bool IsClient { get; private set; }
         public bool IsListening { get; private set; }
         public bool IsConnectedClient { get; private set; }
         public ulong LocalClientId { get; private set; }
@@ -35,15 +34,14 @@ namespace Unity.Netcode
         public IReadOnlyList<ulong> ConnectedClientsIds => IsServer ? peers.Select(p => p.LocalClientId).ToList() : new List<ulong> { LocalClientId };
 
         public void SetSingleton() => Singleton = this;
-        public bool StartHost() { host = this; IsServer = IsClient = IsListening = IsConnectedClient = true; return Join(ServerClientId); }
+        public bool StartHost() { host = this; IsServer = IsListening = IsConnectedClient = true; return Join(ServerClientId); }
         public bool StartClient()
         {
             if (host == null) return false;
-            IsClient = IsListening = IsConnectedClient = true;
+            IsListening = IsConnectedClient = true;
             return Join((ulong)peers.Count);
         }
         bool Join(ulong id) { LocalClientId = id; CustomMessagingManager = new CustomMessagingManager(this); peers.Add(this); return true; }
-        public void Shutdown() { peers.Remove(this); if (host == this) host = null; IsServer = IsClient = IsListening = IsConnectedClient = false; CustomMessagingManager = null; }
 
         internal void Post(ulong to, string name, byte[] data)
         {
@@ -95,7 +93,6 @@ namespace Unity.Netcode
         byte[] buffer;
         int length, max;
         public FastBufferWriter(int size, Allocator allocator, int maxSize = -1) { buffer = new byte[size]; length = 0; max = Math.Max(size, maxSize); }
-        public int Length => length;
         public unsafe void WriteValueSafe<T>(in T value) where T : unmanaged
         {
             int size = sizeof(T);
@@ -114,7 +111,6 @@ namespace Unity.Netcode
         readonly byte[] data;
         int position;
         public FastBufferReader(byte[] data) { this.data = data; position = 0; }
-        public int Length => data.Length;
         public bool TryBeginRead(int bytes) => position + bytes <= data.Length;
         public unsafe void ReadValueSafe<T>(out T value) where T : unmanaged
         {
@@ -158,9 +154,7 @@ namespace Unity.Netcode
         public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
         public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
         public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
-        public bool IsClient => NetworkManager.Singleton != null && NetworkManager.Singleton.IsClient;
         public bool IsOwner => NetworkManager.Singleton != null && NetworkObject != null && NetworkObject.OwnerClientId == NetworkManager.Singleton.LocalClientId;
-        public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : 0;
     }
 
     public struct NetworkObjectReference

@@ -307,7 +307,6 @@ namespace UnityEngine
         internal Transform() { }
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
         public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public System.Collections.IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
         public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform parent, bool worldPositionStays)
@@ -325,7 +324,6 @@ namespace UnityEngine
             }
             if (!wasActive) gameObject.Activate();
         }
-        Matrix4x4 Local => new Matrix4x4 { rotation = localRotation, position = localPosition };
         public Vector3 lossyScale => parent == null ? localScale : Vector3.Scale(parent.lossyScale, localScale);
         public Vector3 position
         {

@@ -209,13 +209,12 @@ namespace UnityEngine
         public bool playOnAwake = true, loop;
         public float spatialBlend, volume = 1, maxDistance = 500;
         public AudioClip clip;
-        float until; bool playing;
         /// <summary>Clips started with PlayOneShot, newest last.</summary>
         public readonly List<AudioClip> oneShots = new List<AudioClip>();
-        public bool isPlaying => playing && (loop || Time.time < until);
-        public void Play() => PlayScheduled(AudioSettings.dspTime);
-        public void PlayScheduled(double time) { playing = clip != null; until = (float)time + (clip ? clip.length : 0); }
-        public void Stop() => playing = false;
+        // There is no audio device: playing the looped or scheduled clip changes nothing here.
+        public void Play() { }
+        public void PlayScheduled(double time) { }
+        public void Stop() { }
         public void PlayOneShot(AudioClip clip) { if (clip) oneShots.Add(clip); }
     }
     public static class AudioSettings { public static double dspTime => Time.time; }
@@ -244,7 +243,6 @@ namespace UnityEngine
     {
         readonly Dictionary<string, bool> flags = new Dictionary<string, bool>();
         public void SetBool(string name, bool value) => flags[name] = value;
-        public bool GetBool(string name) => flags.TryGetValue(name, out var v) && v;
     }
 
     public struct RaycastHit { public Vector3 point, normal; public float distance; public Collider collider; }

@@ -51,7 +51,7 @@ namespace UnityEngine.Rendering.HighDefinition
 namespace UnityEngine.AI
 {
     public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
-    public struct NavMeshHit { public Vector3 position; public Vector3 normal; public float distance; public bool hit; }
+    public struct NavMeshHit { public Vector3 position; }
     public struct NavMeshQueryFilter { public int agentTypeID { get; set; } public int areaMask { get; set; } }
     public struct NavMeshBuildSettings { public int agentTypeID; }
     public struct OffMeshLinkData { public Vector3 startPos; public Vector3 endPos; public bool valid; }
@@ -59,7 +59,6 @@ namespace UnityEngine.AI
     {
         public Vector3[] corners = Array.Empty<Vector3>();
         public NavMeshPathStatus status = NavMeshPathStatus.PathInvalid;
-        public void ClearCorners() { corners = Array.Empty<Vector3>(); status = NavMeshPathStatus.PathInvalid; }
     }
     public static class NavMesh
     {
@@ -68,39 +67,34 @@ namespace UnityEngine.AI
         public static NavMeshBuildSettings GetSettingsByIndex(int index) => new NavMeshBuildSettings { agentTypeID = 0 };
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, NavMeshQueryFilter filter)
         {
-            hit = new NavMeshHit { position = sourcePosition, hit = true };
+            hit = new NavMeshHit { position = sourcePosition };
             return true;
         }
-        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask) => SamplePosition(sourcePosition, out hit, maxDistance, default(NavMeshQueryFilter));
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, NavMeshQueryFilter filter, NavMeshPath path)
         {
             path.corners = new[] { sourcePosition, targetPosition };
             path.status = NavMeshPathStatus.PathComplete;
             return true;
         }
-        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path) => CalculatePath(sourcePosition, targetPosition, default(NavMeshQueryFilter), path);
         // No edges: a ray along the mesh never leaves it.
         public static bool Raycast(Vector3 sourcePosition, Vector3 targetPosition, out NavMeshHit hit, NavMeshQueryFilter filter)
         {
             hit = new NavMeshHit { position = targetPosition };
             return false;
         }
-        public static bool Raycast(Vector3 sourcePosition, Vector3 targetPosition, out NavMeshHit hit, int areaMask) => Raycast(sourcePosition, targetPosition, out hit, default(NavMeshQueryFilter));
     }
     public class NavMeshAgent : Behaviour
     {
         public int agentTypeID;
-        public float radius = 0.5f, height = 2, speed = 3.5f, acceleration = 8, stoppingDistance, angularSpeed = 120;
+        public float radius = 0.5f, height = 2, speed = 3.5f, acceleration = 8, stoppingDistance;
         public bool autoBraking = true, autoTraverseOffMeshLink = true, updatePosition = true, updateRotation = true, isStopped;
         public Vector3 nextPosition, destination;
         bool placed, hasPath;
         public bool isOnNavMesh => placed && isActiveAndEnabled;
         public bool isOnOffMeshLink => false;
         public OffMeshLinkData currentOffMeshLinkData => default(OffMeshLinkData);
-        public bool hasPathPending => false;
         public bool Warp(Vector3 newPosition) { nextPosition = newPosition; if (updatePosition) transform.position = newPosition; placed = true; return true; }
         public bool SetDestination(Vector3 target) { destination = target; hasPath = placed; return placed; }
-        public void ResetPath() => hasPath = false;
         public Vector3 desiredVelocity
         {
             get
@@ -136,11 +130,8 @@ namespace UnityEngine.InputSystem
             readonly InputActionPhase phase;
             public CallbackContext(InputAction action, InputActionPhase phase) { source = action; this.phase = phase; }
             public InputAction action => source;
-            public InputActionPhase Phase => phase;
-            public bool started => phase == InputActionPhase.Started;
             public bool performed => phase == InputActionPhase.Performed;
             public bool canceled => phase == InputActionPhase.Canceled;
-            public T ReadValue<T>() where T : struct => default(T);
         }
     }
 }
@@ -156,7 +147,7 @@ namespace TMPro
         public float fontSize = 36, alpha = 1;
         public Color color = Color.white;
         public TextAlignmentOptions alignment;
-        public bool raycastTarget = true, enableWordWrapping = true;
+        public bool raycastTarget = true;
         public RectTransform rectTransform => transform as RectTransform;
     }
 }
