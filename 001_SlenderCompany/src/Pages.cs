@@ -261,7 +261,7 @@ namespace SlenderCompany
         private static void OnConfirmedGrab(GameNetcodeStuff.PlayerControllerB __instance, bool __0, NetworkObjectReference __1) {
             NetworkManager n=NetworkManager.Singleton; if(!__0||n==null||!n.IsServer)return;
             // A page pays only if it is still unclaimed and fewer than eight have paid; a repeat
-            // grab pays nothing and sends nothing.
+            // grab pays nothing and sends no pickup message; PageEvents counts it as a repeat.
             if(!__1.TryGet(out NetworkObject g)||g.GetComponent<PageValueLabel>()==null)return; GrabbableObject page=g.GetComponent<GrabbableObject>(); bool valid=PickupRecovery.Claim(fresh,page)&&instance.count<Rewards.Length; PageEvents.Grab(page,valid);
             // The reward is read before the count rises, so the first pickup pays Rewards[0], 40,
             // and leaves the count at 1. The eighth pickup calls StalkingDirector.Banish. The

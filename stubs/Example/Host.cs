@@ -39,7 +39,6 @@ public static class Host
 
         var ship = new GameObject("Ship");
         var hull = ship.AddComponent<BoxCollider>(); hull.size = new Vector3(12, 6, 6);
-        var environment = new GameObject("Environment");
         var round = new GameObject("StartOfRound");
         round.SetActive(false);
         Round = round.AddComponent<StartOfRound>();
@@ -63,7 +62,7 @@ public static class Host
 
     /// One frame as seen on the client's machine: the mod's components run there with the
     /// client's NetworkManager, and so register its message handlers on it.
-    public static void ClientFrame()
+    static void ClientFrame()
     {
         Client.SetSingleton();
         try { FrameLoop.Tick(); } finally { Server.SetSingleton(); }

@@ -12,7 +12,7 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
-public enum CauseOfDeath { Unknown, Bludgeoning, Gravity, Blast, Strangulation, Suffocation, Mauling, Gunshots, Crushing, Drowning, Abandoned, Electrocution }
+public enum CauseOfDeath { Unknown }
 public enum DayMode { Dawn, Noon, Sundown, Midnight }
 
 public class AllItemsList : ScriptableObject { public List<Item> itemsList = new List<Item>(); }
@@ -62,7 +62,6 @@ public class EntranceTeleport : NetworkBehaviour
     public int entranceId;
     public Transform entrancePoint;
     /// Moves the local player to the paired entrance's point, the one with the same id on the other side.
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public void TeleportPlayer()
     {
         var other = FindObjectsOfType<EntranceTeleport>().FirstOrDefault(e => e.entranceId == entranceId && e.isEntranceToBuilding != isEntranceToBuilding);
@@ -184,7 +183,7 @@ namespace GameNetcodeStuff
         public float sprintMeter = 1, movementSpeed = 4.6f, fallValue, fallValueUncapped;
         public Animator playerBodyAnimator;
         public QuickMenuManager quickMenuManager;
-        public int moves, looks;
+        public int looks;
 
         /// The server confirmed this player's grab: the item goes to the first free slot and is held.
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -207,7 +206,6 @@ namespace GameNetcodeStuff
         void Update()
         {
             if (isPlayerDead || disableMoveInput || moveInputVector.x == 0 && moveInputVector.y == 0) return;
-            moves++;
             transform.position += (transform.right * moveInputVector.x + transform.forward * moveInputVector.y) * movementSpeed * Time.deltaTime;
         }
         [MethodImpl(MethodImplOptions.NoInlining)] public void PlayerLookInput() { looks++; }

@@ -55,7 +55,6 @@ namespace Unity.Netcode
             while (queue.Count > 0)
             {
                 var (to, from, name, data) = queue.Dequeue();
-                if (to.CustomMessagingManager == null) continue;
                 var before = Singleton;
                 Singleton = to;
                 try { to.CustomMessagingManager.Handle(name, from, data); }
@@ -91,13 +90,12 @@ namespace Unity.Netcode
     public struct FastBufferWriter : IDisposable
     {
         byte[] buffer;
-        int length, max;
-        public FastBufferWriter(int size, Allocator allocator, int maxSize = -1) { buffer = new byte[size]; length = 0; max = Math.Max(size, maxSize); }
+        int length;
+        public FastBufferWriter(int size, Allocator allocator) { buffer = new byte[size]; length = 0; }
         public unsafe void WriteValueSafe<T>(in T value) where T : unmanaged
         {
             int size = sizeof(T);
-            if (length + size > max) throw new OverflowException("Writing past the end of the buffer");
-            if (length + size > buffer.Length) Array.Resize(ref buffer, Math.Min(max, Math.Max(buffer.Length * 2, length + size)));
+            if (length + size > buffer.Length) throw new OverflowException("Writing past the end of the buffer");
             T copy = value;
             fixed (byte* at = &buffer[length]) Unsafe.CopyBlock(at, &copy, (uint)size);
             length += size;
@@ -161,8 +159,6 @@ namespace Unity.Netcode
     {
         readonly ulong id;
         public NetworkObjectReference(NetworkObject networkObject) { id = networkObject.NetworkObjectId; }
-        public ulong NetworkObjectId => id;
         public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null) => NetworkSpawnManager.spawned.TryGetValue(id, out networkObject) && networkObject != null;
-        public static implicit operator NetworkObjectReference(NetworkObject networkObject) => new NetworkObjectReference(networkObject);
     }
 }

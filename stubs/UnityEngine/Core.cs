@@ -94,11 +94,10 @@ namespace UnityEngine
             foreach (var entry in doomed.ToArray()) if (entry.at <= Time.time) { doomed.Remove(entry); DestroyImmediate(entry.target); }
         }
 
-        internal static bool InScene(Object o) => o is GameObject g ? g.scene.IsValid() && g.activeInHierarchy : o is Component c ? InScene(c.gameObject) : o is ScriptableObject;
+        static bool InScene(Object o, bool includeInactive) => o is GameObject g ? g.scene.IsValid() && (includeInactive || g.activeInHierarchy) : o is Component c ? InScene(c.gameObject, includeInactive) : o is ScriptableObject;
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
-            all.OfType<T>().Where(o => !o.destroyed && (o is ScriptableObject || (o is GameObject g ? g : ((Component)(Object)o).gameObject) is GameObject owner && owner.scene.IsValid() && (includeInactive || owner.activeInHierarchy))).ToArray();
-        public static Object[] FindObjectsOfType(Type type) => all.Where(o => type.IsInstanceOfType(o) && !o.destroyed && InScene(o)).ToArray();
+        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => all.OfType<T>().Where(o => !o.destroyed && InScene(o, includeInactive)).ToArray();
+        public static Object[] FindObjectsOfType(Type type) => all.Where(o => type.IsInstanceOfType(o) && !o.destroyed && InScene(o, false)).ToArray();
     }
 
     public class ScriptableObject : Object
@@ -158,7 +157,6 @@ namespace UnityEngine
             return c;
         }
         public T GetComponent<T>() => components.Where(c => !c.destroyed).OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
         public Component GetComponent(string type) => components.FirstOrDefault(c => !c.destroyed && c.GetType().Name == type);
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -231,24 +229,20 @@ namespace UnityEngine
                 if (m == null) continue;
                 // As in the engine, an exception in a message is logged and the frame goes on.
                 try { m.Invoke(this, null); }
-                catch (TargetInvocationException e) { FrameLoop.Errors.Add(e.InnerException); Debug.LogError(GetType().Name + "." + message + ": " + e.InnerException); }
+                catch (TargetInvocationException e) { Debug.LogError(GetType().Name + "." + message + ": " + e.InnerException); }
                 return;
             }
         }
         internal override void Teardown() { Sleep(); if (awoken) Send("OnDestroy"); base.Teardown(); }
     }
 
-    public class MonoBehaviour : Behaviour
-    {
-        public static void print(object message) => Debug.Log(message);
-    }
+    public class MonoBehaviour : Behaviour { }
 
     /// <summary>Advances the simulated clocks and calls Start, Update and LateUpdate in execution order.</summary>
     public static class FrameLoop
     {
         static readonly List<Behaviour> behaviours = new List<Behaviour>();
         public static event Action BeforeUpdate;
-        public static readonly List<Exception> Errors = new List<Exception>();
         internal static void Join(Behaviour b) { if (!behaviours.Contains(b)) behaviours.Add(b); }
         public static void Tick(float deltaTime = 1 / 60f)
         {
@@ -305,8 +299,7 @@ namespace UnityEngine
         public Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
         internal Transform() { }
-        public Transform parent { get => parentTransform; set => SetParent(value, true); }
-        public int childCount => children.Count;
+        public Transform parent => parentTransform;
         public System.Collections.IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
         public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform parent, bool worldPositionStays)
@@ -335,7 +328,6 @@ namespace UnityEngine
             get => parent == null ? localRotation : parent.rotation * localRotation;
             set => localRotation = parent == null ? value : Quaternion.Inverse(parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;

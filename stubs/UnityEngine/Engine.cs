@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine's rendering, audio, physics and input-facing pieces that the mod calls:
 // meshes, materials, textures, renderers, cameras, GUI, audio clips and sources, colliders and
-// physics queries. Nothing is drawn or played; values are kept so callers read back what they set.
+// physics queries. Nothing is drawn or played; values are only kept as set.
 // The physics world is empty (no level geometry is loaded), so every cast and overlap misses.
 using System;
 using System.Collections.Generic;
@@ -28,7 +28,6 @@ namespace UnityEngine
         public int subMeshCount { get => triangleData.Length; set => Array.Resize(ref triangleData, value); }
         public Bounds bounds => box;
         public void SetTriangles(int[] triangles, int submesh) => triangleData[submesh] = (int[])triangles.Clone();
-        public int[] GetTriangles(int submesh) => (int[])triangleData[submesh].Clone();
         public void RecalculateBounds()
         {
             if (vertexData.Length == 0) { box = default; return; }
@@ -120,14 +119,12 @@ namespace UnityEngine
         public Material(Shader shader) { this.shader = shader; }
         public bool HasProperty(string name) => shader != null && shader.properties.Contains(name);
         public void SetTexture(string name, Texture texture) => values[name] = texture;
-        public Texture GetTexture(string name) => values.TryGetValue(name, out var v) ? v as Texture : null;
         public void SetFloat(string name, float value) => values[name] = value;
         public void SetInt(string name, int value) => values[name] = value;
         public void SetColor(string name, Color value) => values[name] = value;
         public void SetOverrideTag(string tag, string value) => values["tag:" + tag] = value;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public class Texture : Object
@@ -164,9 +161,7 @@ namespace UnityEngine
     }
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { name = texture.name };
     }
 
     public sealed class Camera : Behaviour
@@ -245,7 +240,7 @@ namespace UnityEngine
         public void SetBool(string name, bool value) => flags[name] = value;
     }
 
-    public struct RaycastHit { public Vector3 point, normal; public float distance; public Collider collider; }
+    public struct RaycastHit { public Vector3 point, normal; public float distance; }
     public static class Physics
     {
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction query) => false;

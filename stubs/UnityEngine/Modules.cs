@@ -15,7 +15,7 @@ namespace UnityEngine.Rendering
         public float priority;
         public VolumeProfile sharedProfile;
     }
-    public class VolumeComponent : ScriptableObject { public bool active = true; }
+    public class VolumeComponent : ScriptableObject { }
     public class VolumeProfile : ScriptableObject
     {
         public List<VolumeComponent> components = new List<VolumeComponent>();
@@ -35,8 +35,7 @@ namespace UnityEngine.Rendering
     }
     public class ClampedFloatParameter : VolumeParameter<float>
     {
-        public readonly float min, max;
-        public ClampedFloatParameter(float value, float min, float max) : base(value) { this.min = min; this.max = max; }
+        public ClampedFloatParameter(float value, float min, float max) : base(value) { }
     }
 }
 

@@ -71,7 +71,7 @@ namespace SlenderCompany.Tests
             var player = Host.Players[0];
             ProxyMasks.Spawn(1, player.transform.position, Host.Manager);
             Host.Grab(player, Host.Masks()[0]);
-            PlayerControllerB_Pocket(player);
+            Pocket(player);
             int warned = 0;
             System.Action<GameNetcodeStuff.PlayerControllerB> count = p => warned++;
             GazeMonitor.ProxyThresholdReached += count;
@@ -89,7 +89,7 @@ namespace SlenderCompany.Tests
             Assert.False(ProxySession.Transforming);
         }
 
-        static void PlayerControllerB_Pocket(GameNetcodeStuff.PlayerControllerB p) { p.currentlyHeldObjectServer.PocketItem(); p.currentlyHeldObjectServer = null; }
+        static void Pocket(GameNetcodeStuff.PlayerControllerB p) { p.currentlyHeldObjectServer.PocketItem(); p.currentlyHeldObjectServer = null; }
 
         [Fact]
         public void PossessionBlocksControlMutesVoiceAndEnds()
