@@ -72,7 +72,7 @@ internal static class ProxyMasks
             LethalLib.Modules.Items.RegisterItem(item);Items[index]=item;}
     }
     internal static void Spawn(int index,Vector3 position,RoundManager round,bool inside=true)
-    {GameObject prop=UnityEngine.Object.Instantiate(Items[index].spawnPrefab,position,Quaternion.identity,round.spawnedScrapContainer);prop.SetActive(true);prop.GetComponent<GrabbableObject>().isInFactory=inside;prop.GetComponent<Unity.Netcode.NetworkObject>().Spawn();prop.GetComponent<GrabbableObject>().SetScrapValue(125);}
+    {GameObject prop=UnityEngine.Object.Instantiate(Items[index].spawnPrefab,position,Quaternion.identity,round.spawnedScrapContainer);prop.SetActive(true);prop.GetComponent<GrabbableObject>().isInFactory=inside;prop.GetComponent<Unity.Netcode.NetworkObject>().Spawn();prop.GetComponent<GrabbableObject>().SetScrapValue(Configuration.Settings.MaskPrice(index));}
 }
 
 public sealed class SlenderGazeTarget:MonoBehaviour
@@ -114,10 +114,11 @@ public sealed class StareClock
     /// <summary>
     /// Rate per second: captured always adds 0.5, out of sight always drains 0.85, visible adds
     /// 0.11 plus 0.39 halved every radius of distance, scaled from 1 at 0° down to 0.3 at 45° or
-    /// more. Head-on at distance 0 gives 0.5/s, so static peaks after about 2 s.
+    /// more. Head-on at distance 0 gives 0.5/s, so static peaks after about 2 s. Rising rates are
+    /// scaled by the host's gaze speed.
     /// </summary>
     public float Step(float elapsed,bool visible,float distance,bool daylight,bool lit,bool captured,float viewAngle=0)
-    {double radius=daylight?15:lit?10:5,width=1-.7*Math.Min(1f,Math.Max(0f,viewAngle)/45f);double rate=captured?.5:visible?width*(.11+.39*Math.Pow(.5,distance/radius)):-.85;exposure=Math.Max(0,exposure+elapsed*rate);return exposure>1?1:Math.Min((float)exposure,.99999994f);}
+    {double radius=daylight?15:lit?10:5,width=1-.7*Math.Min(1f,Math.Max(0f,viewAngle)/45f);double rate=captured?.5:visible?width*(.11+.39*Math.Pow(.5,distance/radius)):-.85;exposure=Math.Max(0,exposure+elapsed*Configuration.Settings.Exposure(rate));return exposure>1?1:Math.Min((float)exposure,.99999994f);}
 }
 
 public sealed class GazeMonitor:MonoBehaviour

@@ -533,5 +533,5 @@ public sealed class PageValueLabel : MonoBehaviour
 
 public sealed class ProxyMask : MonoBehaviour
 {
-    void Start() => GetComponent<GrabbableObject>().SetScrapValue(125);
+    void Start() => GetComponent<GrabbableObject>().SetScrapValue(Configuration.Settings.MaskPrice(GetComponent<WearableMask>().SkinIndex));
 }

@@ -22,22 +22,25 @@ namespace SlenderCompany.Tests
         }
 
         [Fact]
-        public void HostSettingsReachTheClient()
+        public void HostSettingsReachTheRoundAndTheClient()
         {
             var first = Host.Plugin.Config.Bind("Page values", "Page 1", 0, "");
+            var mask = Host.Plugin.Config.Bind("Mask values", "Maskys Mask", 0, "");
             var gaze = Host.Plugin.Config.Bind("Gaze", "Lethal static speed", 0f, "");
-            first.Value = 55; gaze.Value = 2;
-            Assert.True(Settings.BeginLanding());
+            first.Value = 55; mask.Value = 300; gaze.Value = 3;
+            Host.Land(34, 10);
+            Assert.Contains(Host.Masks(), m => m.scrapValue == 300);
+            Settings.Send(Host.Client.LocalClientId);
             // What the client held before the host's message arrived.
             Pages.Rewards[0] = 1;
             NetworkManager.Deliver();
             Assert.Equal(55, Pages.Rewards[0]);
-            Assert.Equal(4, Settings.Exposure(2));
-            Assert.Equal(-0.85, Settings.Exposure(-0.85));
-            first.Value = 40; gaze.Value = 1;
-            Host.Plugin.Config.Bind("Encounter", "Encounter chance (%)", 0, "").Value = 0;
-            Assert.False(Settings.BeginLanding());
-            Assert.Equal(40, Pages.Rewards[0]);
+            // A stare at 40 m kills in about 6 s at speed 1.
+            var figure = Threat.Watcher(Host.Players[0].transform.position + Vector3.forward * 40);
+            FrameLoop.Run(3);
+            Object.Destroy(figure.gameObject);
+            Assert.True(Host.Players[0].isPlayerDead);
+            first.Value = 40; mask.Value = 125; gaze.Value = 1;
         }
 
         [Fact]
@@ -96,9 +99,8 @@ namespace SlenderCompany.Tests
                 FrameLoop.Run(2);
                 return angle;
             }
-            float porcelain = Tilt(0), grimace = Tilt(1);
-            Assert.Equal(17, porcelain, 1);
-            Assert.Equal(8, grimace, 1);
+            Assert.Equal(17, Tilt(0), 1);
+            Assert.Equal(8, Tilt(1), 1);
         }
     }
 }

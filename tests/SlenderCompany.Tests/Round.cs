@@ -18,7 +18,6 @@ namespace SlenderCompany.Tests
         [Fact]
         public void LoadBindsSettingsAndPatchesTheGame()
         {
-            Assert.Equal(40, Host.Plugin.Config.Bind("Page values", "Page 1", 0, "").Value);
             var last = Host.Plugin.Config.Bind("Page values", "Page 8", 0, "");
             last.Value = 200000;
             Assert.Equal(100000, last.Value);

@@ -19,7 +19,7 @@ namespace SlenderCompany.Tests
             Host.Land(21, 10);
         }
 
-        static WatcherBody Watcher(Vector3 position)
+        internal static WatcherBody Watcher(Vector3 position)
         {
             var body = Object.Instantiate(NetworkPrefabs.Prefabs.Single(p => p.name == "SlenderCompany_Hunter"), position, Quaternion.identity);
             body.SetActive(true);
@@ -129,16 +129,15 @@ namespace SlenderCompany.Tests
             var mask = (WearableMask)Host.Masks()[0];
             Host.Grab(player, mask);
             var use = new InputAction("Activate");
-            use.SetPressed(true);
-            player.ActivateItem_performed(new InputAction.CallbackContext(use, InputActionPhase.Performed));
+            void Press() { use.SetPressed(true); player.ActivateItem_performed(new InputAction.CallbackContext(use, InputActionPhase.Performed)); }
+            Press();
             FrameLoop.Run(1);
             Assert.True(mask.Wearing);
             use.SetPressed(false);
             player.ActivateItem_canceled(new InputAction.CallbackContext(use, InputActionPhase.Canceled));
             FrameLoop.Run(3);
             Assert.False(ProxySession.Transforming);
-            use.SetPressed(true);
-            player.ActivateItem_performed(new InputAction.CallbackContext(use, InputActionPhase.Performed));
+            Press();
             FrameLoop.Run(3.2f);
             Assert.True(ProxySession.Transforming);
             var worn = player.playerGlobalHead.GetComponentsInChildren<MeshFilter>(true).Single(f => f.name == "Worn Proxy mask");
