@@ -19,7 +19,7 @@ public static class Host
     public static PlayerControllerB[] Players;
 
     /// Loads the plug-in, starts the network and the game's managers, once per process.
-    public static void Boot(int encounterChance = 100)
+    public static void Boot()
     {
         if (Plugin != null) return;
         Server = new GameObject("NetworkManager").AddComponent<NetworkManager>();
@@ -31,7 +31,7 @@ public static class Host
         var loader = new GameObject("BepInEx_Manager");
         loader.SetActive(false);
         Plugin = (BaseUnityPlugin)loader.AddComponent(typeof(SlenderCompany.Pages));
-        Plugin.Config.Bind("Encounter", "Encounter chance (%)", 20, "").Value = encounterChance;
+        Plugin.Config.Bind("Encounter", "Encounter chance (%)", 20, "").Value = 100;
         loader.SetActive(true);
 
         var game = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
