@@ -13,6 +13,8 @@ using UnityEngine;
 
 namespace SlenderCompany
 {
+    // An older repeat of CameraStatic in CameraStatic.2.cs, which holds everything it adds; kept out of the build (see README).
+#if LEGACY_CAMERA_STATIC
     public sealed class CameraStatic : MonoBehaviour
     {
         private readonly AudioSource[] layers = new AudioSource[3];
@@ -100,4 +102,5 @@ namespace SlenderCompany
         /// </summary>
         private void OnDestroy() { if (current == this) { Clear(); current = null; } foreach (AudioSource source in layers) if (source != null) { Destroy(source.clip); Destroy(source); } if (pickup != null) { Destroy(pickup.clip); Destroy(pickup); } if (grain != null) Destroy(grain); }
     }
+#endif
 }

@@ -2,6 +2,8 @@ using UnityEngine;
 
 namespace SlenderCompany;
 
+// An older repeat of ProxyPunch in HorrorFavor.cs, which holds everything it adds; kept out of the build (see README).
+#if LEGACY_PUNCH
 /// <summary>
 /// Order 400 keeps this LateUpdate after the default-order scripts, so the punch is layered on top
 /// of the pose they leave.
@@ -91,3 +93,4 @@ public sealed class ProxyPunch : MonoBehaviour
             Quaternion.FromToRotation(hand.position - fore.position, want), weight) * fore.rotation;
     }
 }
+#endif

@@ -2,6 +2,8 @@ using UnityEngine;
 
 namespace SlenderCompany;
 
+// An older repeat of ProxyTintDeadline in ProxyTintDeadline.cs, which holds everything it adds; kept out of the build (see README).
+#if LEGACY_TINT_DEADLINE
 public sealed class ProxyTintDeadline : MonoBehaviour {
     internal float Deadline;
 
@@ -10,3 +12,4 @@ public sealed class ProxyTintDeadline : MonoBehaviour {
     /// </summary>
     void Update() { if (Time.realtimeSinceStartup >= Deadline) gameObject.SetActive(false); }
 }
+#endif

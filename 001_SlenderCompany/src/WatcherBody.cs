@@ -5,6 +5,8 @@ using UnityEngine;
 
 namespace SlenderCompany;
 
+// An older repeat of HostileWatcher, WatcherBody and StalkingDirector in HorrorFavor.cs, which holds everything they add; kept out of the build (see README).
+#if LEGACY_WATCHER
 public sealed class HostileWatcher : MonoBehaviour { }
 
 public sealed class WatcherBody : MonoBehaviour
@@ -378,3 +380,4 @@ public sealed class StalkingDirector : MonoBehaviour
         visited.Add(target.actualClientId);
     }
 }
+#endif
