@@ -1,5 +1,5 @@
-// Job 11 (settings sync), the recovery parts of job 12 and the message checks the jobs rest on,
-// plus the Porcelain/Grimace pose of ProxyReaction.
+// Settings sync, pickup recovery, the network message checks,
+// and the Porcelain/Grimace pose of ProxyReaction.
 using System.Linq;
 using SlenderCompany.Configuration;
 using Unity.Collections;

@@ -1,4 +1,4 @@
-// Jobs 1-5 and 12: load, registration, round services, page placement, pickups and cleanup,
+// Load, registration, round services, page placement, pickups and cleanup,
 // each played through the start example's host.
 using System.Linq;
 using HarmonyLib;

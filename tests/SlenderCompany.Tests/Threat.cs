@@ -1,4 +1,4 @@
-// Jobs 6-10: the stalker, camera static, gaze, proxy possession and the wearable mask.
+// The stalker, camera static, gaze, proxy possession and the wearable mask.
 using System.Linq;
 using LethalLib.Modules;
 using Unity.Netcode;
