@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace SlenderCompany;
 
-// An older repeat of ProxyPunch in HorrorFavor.cs, which holds everything it adds; kept out of the build (see README).
+// An older repeat of ProxyPunch in Watcher.cs, which holds everything it adds; kept out of the build (see README).
 #if LEGACY_PUNCH
 /// <summary>
 /// Order 400 keeps this LateUpdate after the default-order scripts, so the punch is layered on top

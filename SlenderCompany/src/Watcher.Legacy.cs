@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace SlenderCompany;
 
-// An older repeat of HostileWatcher, WatcherBody and StalkingDirector in HorrorFavor.cs, which holds everything they add; kept out of the build (see README).
+// An older repeat of HostileWatcher, WatcherBody and StalkingDirector in Watcher.cs, which holds everything they add; kept out of the build (see README).
 #if LEGACY_WATCHER
 public sealed class HostileWatcher : MonoBehaviour { }
 
