@@ -172,20 +172,20 @@ public sealed class GazeMonitor:MonoBehaviour
             Vector3 playerFeet=player.transform.position;if(player.thisController!=null&&player.thisController.enabled)playerFeet.y=player.thisController.bounds.min.y;
             // The test point follows camera height, clamped to between 0.4 and 2.948 above the
             // watcher's feet.
-            Vector3 watcherFeet=watcher.transform.position,udder=watcherFeet+Vector3.up*Mathf.Clamp(cameraPosition.y-watcherFeet.y,.4f,2.948f);
-            if(WithinReach(playerFeet,watcherFeet)&&!WatcherBody.Blocked(cameraPosition,udder)){capturePoint=watcherFeet+Vector3.up*3.3165f;captureElapsed=0;captured=true;oldMove=player.disableMoveInput;oldLook=player.disableLookInput;player.disableMoveInput=true;player.disableLookInput=true;}
+            Vector3 watcherFeet=watcher.transform.position,sightPoint=watcherFeet+Vector3.up*Mathf.Clamp(cameraPosition.y-watcherFeet.y,.4f,2.948f);
+            if(WithinReach(playerFeet,watcherFeet)&&!WatcherBody.Blocked(cameraPosition,sightPoint)){capturePoint=watcherFeet+Vector3.up*3.3165f;captureElapsed=0;captured=true;oldMove=player.disableMoveInput;oldLook=player.disableLookInput;player.disableMoveInput=true;player.disableLookInput=true;}
         }
         if(captured)
         {
             captureElapsed+=Time.deltaTime;
             // Smoothing is frame-rate independent: at 60 fps each frame closes about 20% of the
             // gap.
-            Vector3 toUdder=capturePoint-cameraPosition,flat=Vector3.ProjectOnPlane(toUdder,Vector3.up);float follow=1-Mathf.Exp(-13*Time.deltaTime);
+            Vector3 toCapture=capturePoint-cameraPosition,flat=Vector3.ProjectOnPlane(toCapture,Vector3.up);float follow=1-Mathf.Exp(-13*Time.deltaTime);
             // Yaw is skipped when the target is straight above or below, where the flat direction
             // is near zero.
             if(flat.sqrMagnitude>1e-6f)player.transform.rotation=Quaternion.Slerp(player.transform.rotation,Quaternion.LookRotation(flat),follow);
             // Negated because positive camera x rotation tilts the view downward.
-            float pitch=-Mathf.Atan2(toUdder.y,flat.magnitude)*Mathf.Rad2Deg,upward=Mathf.LerpAngle(player.gameplayCamera.transform.localEulerAngles.x,pitch,follow);
+            float pitch=-Mathf.Atan2(toCapture.y,flat.magnitude)*Mathf.Rad2Deg,upward=Mathf.LerpAngle(player.gameplayCamera.transform.localEulerAngles.x,pitch,follow);
             player.gameplayCamera.transform.localEulerAngles=new Vector3(upward,0,0);
         }
         bool watchedNow=watcherVisible&&watcher.Hostile,freshWatched=watchedNow&&visibleAngle<=20f;
@@ -239,19 +239,19 @@ public sealed class GazeMonitor:MonoBehaviour
         if(enemies.Length>0&&(visionIndex%2==0||players.Length==0))target=enemies[UnityEngine.Random.Range(0,enemies.Length)].transform;
         else if(players.Length>0)target=players[UnityEngine.Random.Range(0,players.Length)].transform;
         visionIndex++;
-        Vector3 forward=Vector3.ProjectOnPlane(player.gameplayCamera.transform.forward,Vector3.up).normalized,base0=player.transform.position+forward*4;
+        Vector3 forward=Vector3.ProjectOnPlane(player.gameplayCamera.transform.forward,Vector3.up).normalized,spot=player.transform.position+forward*4;
         // Four units ahead on the level, pulled back to 0.5 short of any wall but never under
         // 0.25.
-        if(Physics.Raycast(player.gameplayCamera.transform.position,forward,out RaycastHit wall,4,StartOfRound.Instance.collidersAndRoomMaskAndDefault,QueryTriggerInteraction.Ignore))base0=player.transform.position+forward*Mathf.Max(.25f,wall.distance-.5f);
+        if(Physics.Raycast(player.gameplayCamera.transform.position,forward,out RaycastHit wall,4,StartOfRound.Instance.collidersAndRoomMaskAndDefault,QueryTriggerInteraction.Ignore))spot=player.transform.position+forward*Mathf.Max(.25f,wall.distance-.5f);
         // Drops the spot onto the floor from 1 unit above.
-        if(Physics.Raycast(base0+Vector3.up,Vector3.down,out RaycastHit floor,4,StartOfRound.Instance.collidersAndRoomMaskAndDefault,QueryTriggerInteraction.Ignore))base0=floor.point;
+        if(Physics.Raycast(spot+Vector3.up,Vector3.down,out RaycastHit floor,4,StartOfRound.Instance.collidersAndRoomMaskAndDefault,QueryTriggerInteraction.Ignore))spot=floor.point;
         phantom=new GameObject("Local hallucination");phantom.transform.position=target.position;phantom.transform.rotation=target.rotation;
         PlayerControllerB loadedPlayer=target.GetComponent<PlayerControllerB>();var targetModels=loadedPlayer==null?target.GetComponentsInChildren<SkinnedMeshRenderer>():new[]{loadedPlayer.thisPlayerModel};
         // The phantom first sits on the target and children keep their world pose, so moving it
         // later carries every baked snapshot along. VisionMesh destroys the baked mesh with the
         // child.
         foreach(SkinnedMeshRenderer renderer in targetModels){if(renderer==null||renderer.sharedMesh==null)continue;GameObject child=new("Apparition");child.transform.SetPositionAndRotation(renderer.transform.position,renderer.transform.rotation);child.transform.localScale=renderer.transform.lossyScale;child.transform.SetParent(phantom.transform,true);Mesh mesh=new();renderer.BakeMesh(mesh);child.AddComponent<MeshFilter>().sharedMesh=mesh;child.AddComponent<MeshRenderer>().sharedMaterials=renderer.sharedMaterials;child.AddComponent<VisionMesh>().Owned=mesh;}
-        phantom.transform.position=base0;
+        phantom.transform.position=spot;
     }
 }
 

@@ -414,8 +414,8 @@ namespace SlenderCompany
                 bus = transport;
                 if (bus != null) bus.RegisterNamedMessageHandler(Channel, Receive);
             }
-            var manager2 = GameNetworkManager.Instance;
-            var local = manager2 != null ? manager2.localPlayerController : null;
+            var gameManager = GameNetworkManager.Instance;
+            var local = gameManager != null ? gameManager.localPlayerController : null;
             // No local player, or being in the ship phase, ends everything, including pending
             // healing and every face.
             if (local == null || StartOfRound.Instance == null || StartOfRound.Instance.inShipPhase)
@@ -930,7 +930,7 @@ namespace SlenderCompany
                 lastGoal = goal;
                 hasCrossing = false;
                 var best = float.PositiveInfinity;
-                foreach (var crack in fixedCrossings) ScoreCrossing(from, goal, crack, ref best);
+                foreach (var crossing in fixedCrossings) ScoreCrossing(from, goal, crossing, ref best);
                 var toward = Vector3.ProjectOnPlane(goal - from, Vector3.up);
                 var bearing = toward.normalized;
                 if (bearing.sqrMagnitude < 0.01f) bearing = p.transform.forward;

@@ -261,10 +261,10 @@ namespace SlenderCompany
         internal static void Register()
         {
             passivePrefab = LethalLib.Modules.NetworkPrefabs.CreateNetworkPrefab("SlenderCompany_Observer");
-            var circuit = ProxyMasks.Model(passivePrefab, "Watcher", null);
+            var model = ProxyMasks.Model(passivePrefab, "Watcher", null);
             passivePrefab.AddComponent<WatcherBody>();
             hunterPrefab = LethalLib.Modules.NetworkPrefabs.CreateNetworkPrefab("SlenderCompany_Hunter");
-            Instantiate(circuit.gameObject, hunterPrefab.transform, false);
+            Instantiate(model.gameObject, hunterPrefab.transform, false);
             hunterPrefab.AddComponent<HostileWatcher>();
             hunterPrefab.AddComponent<WatcherBody>();
         }
@@ -312,11 +312,11 @@ namespace SlenderCompany
         /// </summary>
         static bool ShipZone(Vector3 position, float hullMargin, float doorRadius)
         {
-            var gm = StartOfRound.Instance;
-            if (gm == null || gm.shipBounds == null || gm.shipDoorNode == null) return true;
-            if (gm.shipBounds.bounds.SqrDistance(position) <= hullMargin * hullMargin) return true;
-            if ((gm.shipDoorNode.position - position).sqrMagnitude <= doorRadius * doorRadius) return true;
-            return gm.shipInnerRoomBounds != null && gm.shipInnerRoomBounds.bounds.Contains(position);
+            var startOfRound = StartOfRound.Instance;
+            if (startOfRound == null || startOfRound.shipBounds == null || startOfRound.shipDoorNode == null) return true;
+            if (startOfRound.shipBounds.bounds.SqrDistance(position) <= hullMargin * hullMargin) return true;
+            if ((startOfRound.shipDoorNode.position - position).sqrMagnitude <= doorRadius * doorRadius) return true;
+            return startOfRound.shipInnerRoomBounds != null && startOfRound.shipInnerRoomBounds.bounds.Contains(position);
         }
 
         internal static bool Sheltered(PlayerControllerB p) { return p.isInHangarShipRoom || ShipZone(p.transform.position, 0.15f, 2.5f); }
@@ -456,16 +456,16 @@ namespace SlenderCompany
             if (!landed || Time.time < poll) return;
             poll = Time.time + 0.3f;
             var network = Unity.Netcode.NetworkManager.Singleton;
-            var gm = StartOfRound.Instance;
-            if (network == null || !network.IsListening || !network.IsServer || gm == null || gm.shipIsLeaving ||
+            var startOfRound = StartOfRound.Instance;
+            if (network == null || !network.IsListening || !network.IsServer || startOfRound == null || startOfRound.shipIsLeaving ||
                 Pages.Stage >= 8 && (!forcedAfterBanish || active == null)) { forcedAfterBanish = false; Banish(); return; }
             if (waitingForLanding)
             {
-                if (gm.inShipPhase || !gm.shipHasLanded) return;
+                if (startOfRound.inShipPhase || !startOfRound.shipHasLanded) return;
                 waitingForLanding = false;
                 next = Time.time + Configuration.Settings.Delay();
             }
-            if (gm.inShipPhase) { Banish(); return; }
+            if (startOfRound.inShipPhase) { Banish(); return; }
             int stage = Pages.Stage;
             if (stage > previousStage)
             {
@@ -475,7 +475,7 @@ namespace SlenderCompany
                 next = Mathf.Min(next, Time.time + 1.5f);
                 previousStage = stage;
             }
-            var crew = gm.allPlayerScripts;
+            var crew = startOfRound.allPlayerScripts;
             TrackMovement(crew);
             if (active != null && ShipZone(active.transform.position, 0.9f, 7f)) { active.Despawn(); active = null; next = Time.time + 1f; }
             if (active != null)

@@ -72,9 +72,9 @@ public sealed class WearableMask : PhysicsProp {
         }
         model.position += camera.transform.right * .085f;
         if (handGrip == null) return;
-        var local3 = mainObjectRenderer.localBounds;
+        var bounds = mainObjectRenderer.localBounds;
         // The mask edge is taken at 88% of its half-width, on the side facing the camera's right.
-        var rightEdge = model.TransformPoint(local3.center + Vector3.right * (Vector3.Dot(model.right, camera.transform.right) >= 0 ? 1 : -1) * local3.extents.x * .88f);
+        var rightEdge = model.TransformPoint(bounds.center + Vector3.right * (Vector3.Dot(model.right, camera.transform.right) >= 0 ? 1 : -1) * bounds.extents.x * .88f);
         var edge = camera.WorldToViewportPoint(rightEdge);
         var grip = camera.WorldToViewportPoint(handGrip.position);
         // Points behind the camera have no usable viewport position.

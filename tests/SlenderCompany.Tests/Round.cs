@@ -45,7 +45,7 @@ namespace SlenderCompany.Tests
         public void RoundStartAttachesServicesAndCataloguesRankedPages()
         {
             foreach (var service in new[] { typeof(GazeMonitor), typeof(ProxySession), typeof(StalkingDirector), typeof(CameraStatic) })
-                Assert.Single(Host.Round.GetComponents<Component>().Where(c => c.GetType() == service));
+                Assert.Single(Host.Round.GetComponents<Component>(), c => c.GetType() == service);
             Assert.Contains(Host.Round.allItemsList.itemsList, i => i.name == "SlenderCompanyPage_NoNoNo_Reward8" && i.itemName == "Eighth page");
         }
 
