@@ -11,7 +11,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using Unity.Netcode;
 using Unity.Collections;
-using UnityEngine;
 namespace SlenderCompany.Configuration {
 public static class Settings {
  const string Channel="SlenderCompany.Settings.v1";

@@ -1,12 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using BepInEx;
 using GameNetcodeStuff;
-using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.InputSystem;
 
 namespace SlenderCompany;
 

@@ -7,7 +7,6 @@
  * every frame.
  */
 using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
 using LethalLib.Modules;
 using System;
@@ -16,7 +15,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using SlenderCompany.Configuration;
-using System.Runtime.CompilerServices;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;

@@ -1,4 +1,3 @@
-using BepInEx;
 using System.Collections.Generic;
 using GameNetcodeStuff;
 using HarmonyLib;

@@ -2,15 +2,7 @@
  * Each frame compares time since startup, which ignores time scale, with a deadline set from
  * inside the assembly.
  */
-using System.Runtime.CompilerServices;
-using BepInEx;
-using BepInEx.Logging;
-using GameNetcodeStuff;
-using HarmonyLib;
-using LethalLib.Modules;
 using UnityEngine;
-using UnityEngine.AI;
-using UnityEngine.InputSystem;
 
 namespace SlenderCompany
 {

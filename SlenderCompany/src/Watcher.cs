@@ -8,9 +8,6 @@
  * Appear, and the director's state is static and shared across all of these calls.
  */
 using System.Collections.Generic;
-using System;
-using HarmonyLib;
-using System.Linq;
 using GameNetcodeStuff;
 using UnityEngine;
 

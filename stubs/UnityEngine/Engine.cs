@@ -4,7 +4,6 @@
 // The physics world is empty (no level geometry is loaded), so every cast and overlap misses.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 
 namespace UnityEngine

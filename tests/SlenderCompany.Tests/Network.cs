@@ -1,6 +1,5 @@
 // Settings sync, pickup recovery, the network message checks,
 // and the Porcelain/Grimace pose of ProxyReaction.
-using System.Linq;
 using SlenderCompany.Configuration;
 using Unity.Collections;
 using Unity.Netcode;
