@@ -78,10 +78,9 @@ public static class Settings {
  public static bool BeginLanding(){ReadHost();Active=RollSucceeds(chance.Value,rolls.Next(100));var net=NetworkManager.Singleton;foreach(var id in net.ConnectedClientsIds)if(id!=net.LocalClientId)Send(id);RefreshMasks();return Active;}
  public static void Register(){var net=NetworkManager.Singleton;net.CustomMessagingManager.RegisterNamedMessageHandler(Channel,Receive);if(net.IsServer)ReadHost();}
  /// <summary>
- /// The buffer holds 48 bytes: one float, eight page ints and three mask ints. Each value is copied
- /// to a local because WriteValueSafe takes a ref.
+ /// The buffer holds 48 bytes: one float, eight page ints and three mask ints.
  /// </summary>
- public static void Send(ulong client){var net=NetworkManager.Singleton;if(!net.IsServer||client==net.LocalClientId)return;using var writer=new FastBufferWriter(48,Allocator.Temp);writer.WriteValueSafe(ref roundGaze);foreach(var value in rewards){var copy=value;writer.WriteValueSafe(ref copy);}foreach(var value in prices){var copy=value;writer.WriteValueSafe(ref copy);}net.CustomMessagingManager.SendNamedMessage(Channel,client,writer);}
+ public static void Send(ulong client){var net=NetworkManager.Singleton;if(!net.IsServer||client==net.LocalClientId)return;using var writer=new FastBufferWriter(48,Allocator.Temp);writer.WriteValueSafe(roundGaze);foreach(var value in rewards)writer.WriteValueSafe(value);foreach(var value in prices)writer.WriteValueSafe(value);net.CustomMessagingManager.SendNamedMessage(Channel,client,writer);}
  /// <summary>
  /// Messages are ignored when they come from anyone but the server, arrive on the server, or are
  /// shorter than 48 bytes. Reads must follow Send's order.

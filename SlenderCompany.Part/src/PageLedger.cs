@@ -122,7 +122,7 @@ public static class PageLedger {
         foreach(PageRecord record in Object.FindObjectsOfType<PageRecord>(true)){ if(record.number<=0) continue; GrabbableObject item=record.GetComponent<GrabbableObject>(); if(!item || !item.IsSpawned) continue;
             // The 16 bytes are an 8-byte object id followed by 4-byte rank and price, matching the
             // size Receive checks.
-            using(FastBufferWriter packet=new FastBufferWriter(16,Allocator.Temp)){ ulong id=item.NetworkObjectId; packet.WriteValueSafe(id); packet.WriteValueSafe(record.number); packet.WriteValueSafe(record.price);
+            using(FastBufferWriter packet=new FastBufferWriter(16,Allocator.Temp)){ packet.WriteValueSafe(item.NetworkObjectId); packet.WriteValueSafe(record.number); packet.WriteValueSafe(record.price);
                 // The host's own client is skipped because it already holds the records.
                 foreach(ulong client in net.ConnectedClientsIds) if(client!=net.LocalClientId) channel.SendNamedMessage(Channel,client,packet,NetworkDelivery.ReliableSequenced);
             }

@@ -19,6 +19,7 @@ using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.Rendering;
 using Object = UnityEngine.Object;
 
 namespace SlenderCompany
@@ -141,7 +142,7 @@ namespace SlenderCompany
             // after the 0.75 scale.
             BoxCollider collider = prefab.AddComponent<BoxCollider>(); collider.size = new Vector3(0.435f,0.105f,0.585f) * PaperScale;
             Rigidbody body = prefab.AddComponent<Rigidbody>(); body.isKinematic = true; body.useGravity = false;
-            GrabbableObject grab = (GrabbableObject)prefab.AddComponent<PhysicsProp>();
+            GrabbableObject grab = prefab.AddComponent<PhysicsProp>();
             grab.itemProperties = item; grab.grabbable = true; grab.propBody = body;
             prefab.AddComponent<AudioSource>().playOnAwake = false;
             GameObject sheet = GameObject.CreatePrimitive(PrimitiveType.Cube);
@@ -160,7 +161,7 @@ namespace SlenderCompany
             material.DisableKeyword("_SURFACE_TYPE_TRANSPARENT");
             material.DisableKeyword("_ALPHATEST_ON");
             if (material.HasProperty("_ZWrite")) material.SetInt("_ZWrite", 1);
-            material.renderQueue = 2000;
+            material.renderQueue = (int)RenderQueue.Geometry;
             sheetRenderer.sharedMaterial = material;
             // Standard Unity cube UVs are sheared on its side edges.  Give the top
             // face planar page coordinates so the paper's own margins are visible.
@@ -237,7 +238,7 @@ namespace SlenderCompany
             if(messaging==null)return;
             // Clients resend an empty sync request to the server every four seconds of unscaled
             // time while connected.
-            if(!n.IsServer&&n.IsConnectedClient&&Time.unscaledTime>=retrySync){retrySync=Time.unscaledTime+4f;using(FastBufferWriter w=new FastBufferWriter(1,Allocator.Temp))messaging.SendNamedMessage(Request,0,w);}
+            if(!n.IsServer&&n.IsConnectedClient&&Time.unscaledTime>=retrySync){retrySync=Time.unscaledTime+4f;using(FastBufferWriter w=new FastBufferWriter(1,Allocator.Temp))messaging.SendNamedMessage(Request,NetworkManager.ServerClientId,w);}
             // Iterates over a copy because entries are removed inside the loop. Ids that are not
             // spawned yet stay for a later tick, and a found id is dropped even if it is not a
             // page.
@@ -264,7 +265,7 @@ namespace SlenderCompany
             // The reward is read before the count rises, so the first pickup pays Rewards[0], 40,
             // and leaves the count at 1. The eighth pickup calls StalkingDirector.Banish. The
             // host's own client is skipped because this code already counted there.
-            int reward=0; if(valid){reward=Rewards[instance.count++];PageLedger.Commit(page,instance.count,reward);if(instance.count==8)StalkingDirector.Banish();using (FastBufferWriter w=new FastBufferWriter(32,Allocator.Temp)){ulong id=g.NetworkObjectId;w.WriteValueSafe(id);w.WriteValueSafe(instance.count);w.WriteValueSafe(reward);foreach(ulong client in n.ConnectedClientsIds)if(client!=n.LocalClientId)n.CustomMessagingManager.SendNamedMessage(Message,client,w);}CameraStatic.PageCollected();if(valid)instance.Alert(instance.count); }
+            int reward=0; if(valid){reward=Rewards[instance.count++];PageLedger.Commit(page,instance.count,reward);if(instance.count==8)StalkingDirector.Banish();using (FastBufferWriter w=new FastBufferWriter(32,Allocator.Temp)){w.WriteValueSafe(g.NetworkObjectId);w.WriteValueSafe(instance.count);w.WriteValueSafe(reward);foreach(ulong client in n.ConnectedClientsIds)if(client!=n.LocalClientId)n.CustomMessagingManager.SendNamedMessage(Message,client,w);}CameraStatic.PageCollected();if(valid)instance.Alert(instance.count); }
         }
         /// <summary>
         /// Value the next pickup would pay, or 0 once all eight are paid or before the plugin has
@@ -273,9 +274,8 @@ namespace SlenderCompany
         internal static int NextPickupValue=>instance==null||instance.count>=Rewards.Length?0:Rewards[instance.count];
         private void Receive(ulong from,FastBufferReader data)
         {
-            // Only messages from client id 0, the server, are read, and a stage outside 0..8 is
-            // rejected.
-            if(from!=0)return; data.ReadValueSafe(out ulong id); data.ReadValueSafe(out int stage); data.ReadValueSafe(out int reward);
+            // Only messages from the server are read, and a stage outside 0..8 is rejected.
+            if(from!=NetworkManager.ServerClientId)return; data.ReadValueSafe(out ulong id); data.ReadValueSafe(out int stage); data.ReadValueSafe(out int reward);
             // A reward of -1 marks a snapshot: it sets the count and alerts only when the count
             // changed and is above zero.
             if(stage<0||stage>8)return; if(reward==-1){snapshotReceived=true;int previous=count;count=stage;if(stage>0&&previous!=stage)Alert(stage);return;}

@@ -9,6 +9,7 @@ using UnityEngine;
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum RenderQueue { Geometry = 2000 }
     public class Volume : Behaviour
     {
         public bool isGlobal = true;
