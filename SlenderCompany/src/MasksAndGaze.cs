@@ -8,7 +8,7 @@ namespace SlenderCompany;
 
 internal static class ProxyMasks
 {
-    private const float MaskHeight=0.42f;
+    internal const float MaskHeight=0.42f;
     private static Stream Resource(string name)=>typeof(Pages).Assembly.GetManifestResourceStream(name);
     /// <summary>
     /// LoadImage replaces the 2×2 placeholder size; a failed decode throws.
@@ -40,7 +40,7 @@ internal static class ProxyMasks
         // Tangents must follow the triangles; tangent-space normal maps need them.
         mesh.RecalculateBounds();mesh.RecalculateTangents();model.AddComponent<MeshFilter>().sharedMesh=mesh;
         // Scaled by height: a 2-unit-tall mask mesh gets 0.42/2 = 0.21.
-        model.transform.localScale=Vector3.one*((item==null?3.685f:MaskHeight)/mesh.bounds.size.y);
+        model.transform.localScale=Vector3.one*((item==null?WatcherBody.Height:MaskHeight)/mesh.bounds.size.y);
         return renderer;
     }
     private static readonly string[] Names={"Porcelain","Grimace","Fracture"},DisplayNames={"Masky's Mask","Skully's Mask","The Chaser's Mask"};

@@ -194,7 +194,7 @@ namespace SlenderCompany
             var attach = p.playerGlobalHead != null ? p.playerGlobalHead : p.gameplayCamera.transform;
             face.model.transform.SetParent(attach, false);
             var position = new Vector3(0, 0, 0.18f);
-            var height = 0.42f;
+            var height = ProxyMasks.MaskHeight;
             if (referenceGeometry != null)
             {
                 var prefabTransform = reference.headMaskPrefab.transform;

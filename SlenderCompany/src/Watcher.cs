@@ -137,8 +137,8 @@ namespace SlenderCompany
         /// </summary>
         void LateUpdate()
         {
-            var startOfRound = GameNetworkManager.Instance;
-            var local = startOfRound != null ? startOfRound.localPlayerController : null;
+            var gameManager = GameNetworkManager.Instance;
+            var local = gameManager != null ? gameManager.localPlayerController : null;
             if (network == null || !network.IsSpawned || local == null || local.gameplayCamera == null) return;
             // The model child may keep its prefab name or carry the clone suffix, so both names
             // are tried.
@@ -347,8 +347,8 @@ namespace SlenderCompany
             position = Vector3.zero;
             agentType = -1;
             var playerPosition = target.transform.position;
-            var watcherCamera = target.gameplayCamera.transform;
-            var cameraAway = Vector3.ProjectOnPlane(watcherCamera.forward, Vector3.up).normalized;
+            var targetCamera = target.gameplayCamera.transform;
+            var cameraAway = Vector3.ProjectOnPlane(targetCamera.forward, Vector3.up).normalized;
             // From the front stage on, a moving target's travel heading replaces the camera
             // direction, so the figure lands ahead of where they walk.
             if (!forced && stage >= Configuration.Settings.FrontStage() && lastTarget >= 0 && travel != null && travel[lastTarget].sqrMagnitude > 0.5f)
@@ -395,8 +395,8 @@ namespace SlenderCompany
                     for (int c = 1; c < corners.Length; c++) routeDistance += Vector3.Distance(corners[c - 1], corners[c]);
                     if (routeDistance > (forced ? 7f : PageLedger.SearchDistance(preferred, target, i) * 2.3f)) continue;
                     var eye = spot.position + Vector3.up * (WatcherBody.Height * 0.68f);
-                    bool blocked = Physics.Linecast(watcherCamera.position, eye, layers, QueryTriggerInteraction.Ignore);
-                    float angle = Vector3.Angle(watcherCamera.forward, eye - watcherCamera.position);
+                    bool blocked = Physics.Linecast(targetCamera.position, eye, layers, QueryTriggerInteraction.Ignore);
+                    float angle = Vector3.Angle(targetCamera.forward, eye - targetCamera.position);
                     if (forced && (blocked || angle > 28f)) continue;
                     // The score rewards the following: for forced spots, being near the view
                     // centre with a route near 2.8 m; at the front stage, alignment with the

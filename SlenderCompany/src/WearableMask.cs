@@ -121,7 +121,7 @@ public sealed class WearableMask : PhysicsProp {
         gripPosition = model.InverseTransformPoint(source.TransformPoint(local.center));
         float measured = model.InverseTransformVector(source.TransformVector(Axis(ranked[2]) * size[ranked[2]])).magnitude;
         // A template height of .63 gives 1.5 times the home scale.
-        gripScale = homeScale * (measured / .42f);
+        gripScale = homeScale * (measured / ProxyMasks.MaskHeight);
         fitted = true;
     }
     /// <summary>
@@ -154,7 +154,7 @@ public sealed class WearableMask : PhysicsProp {
             float carried = model.TransformVector(Vector3.up * mainObjectRenderer.localBounds.size.y).magnitude;
             // The idle carry is scaled to at most .42 tall and at most .75×. A height of .84 gives
             // .5; a height of .3 is capped at .75.
-            float fit = Mathf.Min(.75f, .42f / Mathf.Max(.001f, carried));
+            float fit = Mathf.Min(.75f, ProxyMasks.MaskHeight / Mathf.Max(.001f, carried));
             model.localScale *= fit; model.localPosition *= fit;
             AlignIdleGrip(model, local);
         }
