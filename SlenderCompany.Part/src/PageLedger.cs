@@ -24,7 +24,7 @@ using Object = UnityEngine.Object;
 /// per-page clone destroyed with the record. shown is the rank last written to the scan node and
 /// stays -1 until the first render.
 /// </summary>
-public sealed class PageRecord : MonoBehaviour { public int number; public int price; public Item design; public Item fallback; public ScanNodeProperties scan; public int shown=-1; private void OnDestroy(){ if(fallback) Destroy(fallback); } }
+public sealed class PageRecord : MonoBehaviour { public int rank; public int price; public Item design; public Item fallback; public ScanNodeProperties scan; public int shown=-1; private void OnDestroy(){ if(fallback) Destroy(fallback); } }
 public static class PageLedger {
     /// <summary>
     /// Each design maps to nine Items: index 0 is the design itself and indexes 1 to 8 are clones
@@ -79,7 +79,7 @@ public static class PageLedger {
     /// waiting up to three seconds.
     /// </summary>
     public static void Commit(GrabbableObject item,int rank,int value){
-        next=0; PageRecord record=Record(item); record.number=rank; record.price=value; item.SetScrapValue(value); Render(item,record);
+        next=0; PageRecord record=Record(item); record.rank=rank; record.price=value; item.SetScrapValue(value); Render(item,record);
     }
     /// <summary>
     /// Picks the displayed Item in three steps: the cached variant for the design, then a variant
@@ -87,22 +87,22 @@ public static class PageLedger {
     /// title check after each step decides whether the next step runs.
     /// </summary>
     private static void Render(GrabbableObject item,PageRecord record){
-        Item[] rewards; if(variants.TryGetValue(record.design,out rewards)) item.itemProperties=rewards[record.number];
+        Item[] rewards; if(variants.TryGetValue(record.design,out rewards)) item.itemProperties=rewards[record.rank];
         // For ranked pages, a scrap value changed elsewhere is set back to the recorded price.
-        if(record.number>0 && item.scrapValue!=record.price) item.SetScrapValue(record.price);
-        if(record.number>0 && item.itemProperties.itemName!=titles[record.number]){
-            foreach(KeyValuePair<Item,Item[]> loaded in variants) if(loaded.Key.spawnPrefab==record.design.spawnPrefab){ item.itemProperties=loaded.Value[record.number]; break; }
-            if(item.itemProperties.itemName!=titles[record.number]){
+        if(record.rank>0 && item.scrapValue!=record.price) item.SetScrapValue(record.price);
+        if(record.rank>0 && item.itemProperties.itemName!=titles[record.rank]){
+            foreach(KeyValuePair<Item,Item[]> loaded in variants) if(loaded.Key.spawnPrefab==record.design.spawnPrefab){ item.itemProperties=loaded.Value[record.rank]; break; }
+            if(item.itemProperties.itemName!=titles[record.rank]){
                 if(!record.fallback) record.fallback=Object.Instantiate(record.design);
-                record.fallback.itemName=titles[record.number]; item.itemProperties=record.fallback;
+                record.fallback.itemName=titles[record.rank]; item.itemProperties=record.fallback;
             }
         }
         if(!record.scan) record.scan=item.GetComponentInChildren<ScanNodeProperties>(true);
         // Skips rewriting when the rank, price and title already match. With no scan node this
         // check fails, so the tooltip is rewritten on every call.
-        if(record.shown==record.number && record.scan && record.scan.scrapValue==record.price && record.scan.headerText==titles[record.number]) return;
-        record.shown=record.number; string title=titles[record.number];
-        item.customGrabTooltip=title+" [E]"; if(record.scan){ record.scan.headerText=title; record.scan.scrapValue=record.price; record.scan.subText=record.number==0?"Uncollected":"Value: $"+record.price; }
+        if(record.shown==record.rank && record.scan && record.scan.scrapValue==record.price && record.scan.headerText==titles[record.rank]) return;
+        record.shown=record.rank; string title=titles[record.rank];
+        item.customGrabTooltip=title+" [E]"; if(record.scan){ record.scan.headerText=title; record.scan.scrapValue=record.price; record.scan.subText=record.rank==0?"Uncollected":"Value: $"+record.price; }
     }
     /// <summary>
     /// Only unranked pages with a positive value get a rank, taken from the value's position in
@@ -110,7 +110,7 @@ public static class PageLedger {
     /// duplicate values the first match, the lower rank, wins, and matches past the eighth entry
     /// are ignored.
     /// </summary>
-    public static void Label(GrabbableObject item,int[] rewards){ if(!item || !item.IsSpawned) return; PageRecord record=Record(item); if(record.number==0 && item.scrapValue>0){ int index=System.Array.IndexOf(rewards,item.scrapValue); if(index>=0 && index<8){ record.number=index+1; record.price=item.scrapValue; } } Render(item,record); }
+    public static void Label(GrabbableObject item,int[] rewards){ if(!item || !item.IsSpawned) return; PageRecord record=Record(item); if(record.rank==0 && item.scrapValue>0){ int index=System.Array.IndexOf(rewards,item.scrapValue); if(index>=0 && index<8){ record.rank=index+1; record.price=item.scrapValue; } } Render(item,record); }
     public static void Network(Item[] designs){
         // Losing the session clears channel, so the handler is registered again on the next
         // session's messaging manager.
@@ -119,10 +119,10 @@ public static class PageLedger {
         // Only the server sends, and at most every three unscaled seconds unless Commit or a new
         // channel has zeroed next.
         if(!net.IsServer || Time.unscaledTime<next) return; next=Time.unscaledTime+3;
-        foreach(PageRecord record in Object.FindObjectsOfType<PageRecord>(true)){ if(record.number<=0) continue; GrabbableObject item=record.GetComponent<GrabbableObject>(); if(!item || !item.IsSpawned) continue;
+        foreach(PageRecord record in Object.FindObjectsOfType<PageRecord>(true)){ if(record.rank<=0) continue; GrabbableObject item=record.GetComponent<GrabbableObject>(); if(!item || !item.IsSpawned) continue;
             // The 16 bytes are an 8-byte object id followed by 4-byte rank and price, matching the
             // size Receive checks.
-            using(FastBufferWriter packet=new FastBufferWriter(16,Allocator.Temp)){ packet.WriteValueSafe(item.NetworkObjectId); packet.WriteValueSafe(record.number); packet.WriteValueSafe(record.price);
+            using(FastBufferWriter packet=new FastBufferWriter(16,Allocator.Temp)){ packet.WriteValueSafe(item.NetworkObjectId); packet.WriteValueSafe(record.rank); packet.WriteValueSafe(record.price);
                 // The host's own client is skipped because it already holds the records.
                 foreach(ulong client in net.ConnectedClientsIds) if(client!=net.LocalClientId) channel.SendNamedMessage(Channel,client,packet,NetworkDelivery.ReliableSequenced);
             }
@@ -156,7 +156,7 @@ public static class PickupRecovery {
     /// A page is unclaimed when it carries the named label component, has no rank on its record and
     /// has no positive scrap value.
     /// </summary>
-    private static bool Unclaimed(GrabbableObject item){ if(!item || !item.IsSpawned || !item.GetComponent("PageValueLabel")) return false; PageRecord r=item.GetComponent<PageRecord>(); return (!r || r.number==0) && item.scrapValue<=0; }
+    private static bool Unclaimed(GrabbableObject item){ if(!item || !item.IsSpawned || !item.GetComponent("PageValueLabel")) return false; PageRecord r=item.GetComponent<PageRecord>(); return (!r || r.rank==0) && item.scrapValue<=0; }
     /// <summary>
     /// Removal from fresh is tried first, so an item in the list is claimed without the unclaimed
     /// check.
@@ -264,7 +264,7 @@ public static class PageEvents {
     /// Only a client accepts, and only messages from the server. The accepted count is written into
     /// the bound object's count field, so the local count follows the server.
     /// </summary>
-    private static void Receive(ulong sender,FastBufferReader data){ NetworkManager net=NetworkManager.Singleton; if(!net || net.IsServer || sender!=NetworkManager.ServerClientId || !data.TryBeginRead(12)) return; data.ReadValueSafe(out int r); data.ReadValueSafe(out int c); data.ReadValueSafe(out int rr); if(feed.Accept(r,c,rr)) countField.SetValue(plugin,c); }
+    private static void Receive(ulong sender,FastBufferReader data){ NetworkManager net=NetworkManager.Singleton; if(!net || net.IsServer || sender!=NetworkManager.ServerClientId || !data.TryBeginRead(12)) return; data.ReadValueSafe(out int sentRound); data.ReadValueSafe(out int sentCount); data.ReadValueSafe(out int sentRepeats); if(feed.Accept(sentRound,sentCount,sentRepeats)) countField.SetValue(plugin,sentCount); }
 }
 /// <summary>Cleans up any missed pages or the mask once the crew has been wiped.</summary>
 [HarmonyPatch(typeof(RoundManager),"DespawnPropsAtEndOfRound")] public static class ScrapCleanup{ public static void Install(){ new Harmony("slendercompany.pages.cleanup").PatchAll(typeof(ScrapCleanup).Assembly); } public static bool Remove(bool server,bool wipe,bool page,bool mask){ return server && wipe && (page || mask); } [HarmonyPostfix] private static void Postfix(){ NetworkManager net=NetworkManager.Singleton; StartOfRound round=StartOfRound.Instance; if(!net || !net.IsServer || !round || !round.allPlayersDead) return; List<NetworkObject> objects=new List<NetworkObject>(net.SpawnManager.SpawnedObjects.Values); int removed=0; foreach(NetworkObject value in objects){ if(!value || !value.IsSpawned || !value.GetComponent<GrabbableObject>()) continue; Component page=value.GetComponent("PageValueLabel"); Component mask=value.GetComponent("WearableMask"); Type maskType=mask?mask.GetType():null; if(!Remove(net.IsServer,round.allPlayersDead,page && page.GetType().FullName=="SlenderCompany.PageValueLabel",maskType!=null && maskType.FullName=="SlenderCompany.WearableMask")) continue; value.Despawn(); removed++; } Debug.Log("[SlenderPages 0.2.6] Cleanup removed "+removed+" remaining hunt items after crew wipe."); } }

@@ -438,14 +438,14 @@ public sealed class PageValueLabel : MonoBehaviour
             page.itemProperties.grabAnim = clipboard.grabAnim;
             page.itemProperties.twoHandedAnimation = clipboard.twoHandedAnimation;
             gripFrame = Quaternion.Inverse(Quaternion.Euler(clipboard.restingRotation)) * gripFrame;
-            var m = clipboard.spawnPrefab.GetComponent<GrabbableObject>();
-            if (m != null && m.mainObjectRenderer != null)
+            var clipboardProp = clipboard.spawnPrefab.GetComponent<GrabbableObject>();
+            if (clipboardProp != null && clipboardProp.mainObjectRenderer != null)
             {
-                var nested = m.mainObjectRenderer;
+                var nested = clipboardProp.mainObjectRenderer;
                 var centerWorld = nested.transform.TransformPoint(nested.localBounds.center);
                 // The clipboard mesh centre is kept in the clipboard root's space, to be used as
                 // the held paper position.
-                heldCenter = m.transform.InverseTransformPoint(centerWorld);
+                heldCenter = clipboardProp.transform.InverseTransformPoint(centerWorld);
                 paper.gameObject.layer = nested.gameObject.layer;
             }
         }

@@ -127,7 +127,7 @@ namespace SlenderCompany.Tests
             Object.DestroyImmediate(page.GetComponent<PageRecord>());
             FrameLoop.Run(0.1f);
             var record = page.GetComponent<PageRecord>();
-            Assert.Equal((1, 40), (record.number, record.price));
+            Assert.Equal((1, 40), (record.rank, record.price));
         }
 
         [Fact]
