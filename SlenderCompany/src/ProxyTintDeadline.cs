@@ -15,8 +15,8 @@ namespace SlenderCompany
 
         private void Update()
         {
-            if (Time.realtimeSinceStartup >= this.Deadline)
-                base.gameObject.SetActive(false);
+            if (Time.realtimeSinceStartup >= Deadline)
+                gameObject.SetActive(false);
         }
     }
 
